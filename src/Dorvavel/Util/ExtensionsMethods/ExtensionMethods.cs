@@ -20,7 +20,7 @@ namespace Dorvavel.Util.ExtensionsMethods
          * @return an <tt>int</tt> representing the specified DateTime's
          * equivalent Epoch timestamp
          */
-        public static int ToEpochTimeUtc(DateTime datetime)
+        public static int ToEpochTimeUtc(this DateTime datetime)
         {
             // Convert.ToInt32 below rounds to nearest with ties to even, so 90.5 seconds becomes
             // 90. It throws OverflowException for spans outside the Int32 range, about 68 years
