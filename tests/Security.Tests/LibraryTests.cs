@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using Dorvavel.Util.ExtensionsMethods;
+using Identity;
+using Xunit;
+using ZALVETIA.Reader;
+
+public class LibraryTests
+{
+    [Fact]
+    public void TagIdentityGivesTheProductCodeOfA96BitTag()
+    {
+        Assert.Equal("80614141123458", new TagIdentity("3074257BF7194E4000001A85").ProductCode());
+    }
+
+    [Theory]
+    [InlineData("3574257BF7194E4000001A85")]
+    [InlineData("3074257BF7194E40")]
+    public void TagIdentityGivesNoProductCodeForAnotherHeaderOrAShortText(string epc)
+    {
+        Assert.Null(new TagIdentity(epc).ProductCode());
+    }
+
+    [Fact]
+    public void EpochHelpersConvertBothWaysInUtc()
+    {
+        var time = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Unspecified);
+        Assert.Equal(1577836800, time.ToEpochTimeUtc());
+        Assert.Equal(DateTimeKind.Utc, ExtensionMethods.ToDateTimeUtc(1577836800).Kind);
+        Assert.Equal(time, ExtensionMethods.ToDateTimeUtc(1577836800));
+        var local = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Local);
+        Assert.Equal(local.ToUniversalTime(), ExtensionMethods.AsUtc(local));
+    }
+
+    [Fact]
+    public void BuildFailsWithTheCauseInsideOnAMissingFolderOrMissingDll()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
+        var missing = Assert.Throws<RFIDException>(() => new ReaderBuilder().Build(folder));
+        Assert.Contains(folder, missing.InnerException.Message);
+        Directory.CreateDirectory(folder);
+        var noDll = Assert.Throws<RFIDException>(() => new ReaderBuilder().Build(folder));
+        Assert.Contains("RFIDKit.dll", noDll.InnerException.Message);
+    }
+}
