@@ -14,7 +14,7 @@ var tags = args.Skip(1).ToArray();
 var before = Directory.GetFiles(folder);
 
 var reader = new ReaderBuilder().Build(folder);
-Console.WriteLine("Build: true");
+Console.WriteLine($"Build: {reader != null}");
 reader.TagRead += (sender, item) => Console.WriteLine($"Item: {item.Tagid} {item.SKU} {item.TimeSeen:o}");
 
 Console.WriteLine($"StartSale: {reader.StartSale()}");
