@@ -28,7 +28,7 @@ namespace Identity
             }
 
             string str = this.ProductCode();
-            return true;
+            return str != null;
         }
 
         internal string ProductCode()

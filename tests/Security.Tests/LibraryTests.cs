@@ -16,9 +16,10 @@ public class LibraryTests
     [Theory]
     [InlineData("3574257BF7194E4000001A85")]
     [InlineData("3074257BF7194E40")]
-    public void TagIdentityGivesNoProductCodeForAnotherHeaderOrAShortText(string epc)
+    public void TagIdentityIsNotValidAndGivesNoProductCodeForAnotherHeaderOrAShortText(string epc)
     {
         Assert.Null(new TagIdentity(epc).ProductCode());
+        Assert.False(new TagIdentity(epc).IsValid());
     }
 
     [Fact]
