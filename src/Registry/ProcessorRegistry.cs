@@ -33,11 +33,10 @@ namespace Registry
                 }
 
                 T Processor = (T) Activator.CreateInstance(t);
-                string MethodName = typeof(T).FullName;
-                // The public GetProcessName is tried first, then a method named with T's full name
-                // as prefix.
+                // The public GetProcessName is tried first, then the interface's own method, which
+                // also reaches an explicit implementation.
                 MethodInfo NameProvider = t.GetMethod("GetProcessName") ??
-                                          t.GetMethod(MethodName + ".GetProcessName");
+                                          typeof(IProcessNameProvider<S>).GetMethod("GetProcessName");
                 S ProcessName = (S) NameProvider.Invoke(Processor, null);
                 // Add throws ArgumentException on a duplicate name, so two implementations
                 // reporting the same name make construction fail.
@@ -65,9 +64,8 @@ namespace Registry
                     }
 
                     T Processor = (T) Activator.CreateInstance(t);
-                    // Only the public GetProcessName is looked up here, so a type without one
-                    // leaves NameProvider null and Invoke throws.
-                    MethodInfo NameProvider = t.GetMethod("GetProcessName");
+                    MethodInfo NameProvider = t.GetMethod("GetProcessName") ??
+                                              typeof(IProcessNameProvider<S>).GetMethod("GetProcessName");
                     S ProcessName = (S) NameProvider.Invoke(Processor, null);
 
                     // Duplicates are skipped, so the first assembly in enumeration order keeps the

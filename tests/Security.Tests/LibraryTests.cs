@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using Dorvavel.Util.ExtensionsMethods;
+using Abstractions;
 using Identity;
+using ProcessNames;
+using Processes;
+using Registry;
 using Xunit;
 using ZALVETIA.Reader;
 
@@ -20,6 +24,14 @@ public class LibraryTests
     {
         Assert.Null(new TagIdentity(epc).ProductCode());
         Assert.False(new TagIdentity(epc).IsValid());
+    }
+
+    [Fact]
+    public void RegistryFindsABuilderThatGivesItsNameByExplicitImplementation()
+    {
+        var assembly = typeof(ExplicitTagBuilder).Assembly;
+        Assert.IsType<ExplicitTagBuilder>(new ProcessorRegistry<IProcessTagBuilder, int>(assembly).Get(0x31));
+        Assert.IsType<ExplicitTagBuilder>(new ProcessorRegistry<IProcessTagBuilder, int>(new[] { assembly }).Get(0x31));
     }
 
     [Fact]
@@ -43,4 +55,11 @@ public class LibraryTests
         var noDll = Assert.Throws<RFIDException>(() => new ReaderBuilder().Build(folder));
         Assert.Contains("RFIDKit.dll", noDll.InnerException.Message);
     }
+}
+
+internal class ExplicitTagBuilder : IProcessTagBuilder
+{
+    int IProcessNameProvider<int>.GetProcessName() => 0x31;
+    public ProductKey BuildFromTag(string tag) => null;
+    public ProductKey BuildFromTag(byte[] tag) => null;
 }
