@@ -115,16 +115,17 @@ namespace Sgtin96
             long num2 = long.Parse(CompanyPrefix());
             int num3 = this.GetPartition();
             // Serial bits 0 to 35 stay as they are, and bits 36 and 37 are shifted onto the low
-            // end of the item reference. Its bits above 20 are shifted onto the company prefix,
-            // whose bits above 24 become the last two bits of num4.
+            // end of the item reference, which the partition's item reference width puts after the
+            // company prefix. Of those 46 bits the low 20 and the next 24 are split off, and the top
+            // two become the last two bits of num4.
             long num7 = this.SerialNumber() & 0xfffffffffL;
             long num8 = (this.SerialNumber() >> 0x24) & 3L;
             long num9 = (num << 2) | num8;
-            long num10 = num9 & 0xfffffL;
-            long num11 = (num9 >> 0x14) & 3L;
-            long num12 = (num2 << 2) | num11;
-            long num13 = num12 & 0xffffffL;
-            long num14 = (num12 >> 0x18) & 3L;
+            int num5 = new int[] {4, 7, 10, 14, 0x11, 20, 0x18}[num3];
+            long num12 = (num2 << (num5 + 2)) | num9;
+            long num10 = num12 & 0xfffffL;
+            long num13 = (num12 >> 0x14) & 0xffffffL;
+            long num14 = (num12 >> 0x2c) & 3L;
             // Filter, partition and carried bits packed together: filter 1, partition 5 and
             // carried bits 0 give ((1<<3)|5)<<2 = 52.
             int num4 = (((this.Filter() << 3) | num3) << 2) | Convert.ToInt32(num14 & 3L);

@@ -27,6 +27,12 @@ public class LibraryTests
     }
 
     [Fact]
+    public void PayloadTextCarriesTheTagBitsForAPartitionOtherThanFive()
+    {
+        Assert.EndsWith("1225750596;7439646789", ProductKey.ParseTag("307A57BF44B5A1C000001A85").GetPayloadText());
+    }
+
+    [Fact]
     public void RegistryFindsABuilderThatGivesItsNameByExplicitImplementation()
     {
         var assembly = typeof(ExplicitTagBuilder).Assembly;
