@@ -3,6 +3,7 @@
 # pseudo-terminal pair and links the other end at the port path given on its command line. It
 # checks each command frame's layout and XOR checksum and answers it with a reply frame, and while
 # verify mode is on it sends a tag frame for each tag given on its command line every half second.
+# Like a serial line, it delivers each frame in two parts, the second a moment after the first.
 # Usage: reader.py <port-path> [24-hex-character tag ...]
 import os
 import select
@@ -25,6 +26,12 @@ def frame(code, payload):
     for byte in body:
         checksum ^= byte
     return body + bytes([checksum])
+
+
+def send(master, frame):
+    os.write(master, frame[:10])
+    time.sleep(0.02)
+    os.write(master, frame[10:])
 
 
 def take_command(buffer):
@@ -72,11 +79,11 @@ def main():
                 payload += [0, 0, 0, FIRMWARE_VERSION]
             if checksum_ok and code == VERIFY:
                 verifying = data == b"\x01"
-            os.write(master, frame(code, payload))
+            send(master, frame(code, payload))
             command = take_command(buffer)
         if verifying and time.monotonic() >= next_tags:
             for tag in tags:
-                os.write(master, frame(TAG, [SUCCESS, 0] + list(tag)))
+                send(master, frame(TAG, [SUCCESS, 0] + list(tag)))
             next_tags = time.monotonic() + 0.5
 
 

@@ -386,9 +386,9 @@ namespace ZALVETIA.Reader
         {
             //short header
             var header = new byte[3];
-            // Read can return fewer bytes than requested. Any short read throws, which ends the
-            // parsing of this burst.
-            var byteOut = _serialPort.Read(header, 0, 3);
+            // Read can return fewer bytes than a frame part holds when the frame arrives in pieces,
+            // so each part is read through ReadFully, which waits for the rest.
+            var byteOut = ReadFully(header, 0, 3);
             if (byteOut != 3)
             {
                 throw new Exception();
@@ -403,7 +403,7 @@ namespace ZALVETIA.Reader
                 throw new Exception();
             recAddress[0] = (byte)byteOut;
 
-            byteOut = _serialPort.Read(recAddress, 1, 2);
+            byteOut = ReadFully(recAddress, 1, 2);
             if (byteOut != 2)
                 throw new Exception();
 
@@ -443,7 +443,7 @@ namespace ZALVETIA.Reader
                 buffer[0] = (byte)byteOut;
 
                 //fill the payload buffer from 01 to length
-                byteOut = _serialPort.Read(buffer, 1, length);
+                byteOut = ReadFully(buffer, 1, length);
                 if (byteOut != length)
                     throw new Exception();
             }
@@ -452,7 +452,7 @@ namespace ZALVETIA.Reader
             // never checked.
             var crcRead = new byte[2];
 
-            if (_serialPort.Read(crcRead, 0, 2) != 2)
+            if (ReadFully(crcRead, 0, 2) != 2)
             {
                 throw new Exception();
             }
@@ -502,6 +502,20 @@ namespace ZALVETIA.Reader
                 // never enter the queue.
                 _output.Enqueue(new TypedPayload { Kind = address, Data = buffer });
             }
+        }
+
+        /// <summary>
+        /// Reads count bytes from the port, as many reads as it takes
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private int ReadFully(byte[] buffer, int offset, int count)
+        {
+            var read = 0;
+            while (read < count)
+            {
+                read += _serialPort.Read(buffer, offset + read, count - read);
+            }
+            return read;
         }
 
         /// <summary>
