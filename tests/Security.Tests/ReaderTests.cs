@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using ZALVETIA.Reader;
 
@@ -43,6 +45,12 @@ public class ReaderStandIn : IDisposable
     }
 
     public string Folder() => Folder($"{Port}\n1\n1,2\n");
+
+    [DllImport("libc")]
+    private static extern int kill(int pid, int signal);
+
+    // Stops the stand-in's process with SIGSTOP, so the reader falls silent.
+    public void Silence() => kill(process.Id, 19);
 
     public void Dispose()
     {
@@ -120,5 +128,17 @@ public class ReaderTests : IClassFixture<ReaderStandIn>
         Assert.True(reader.StartSale());
         reader.Dispose();
         Assert.True(new ReaderBuilder().Build(folder).StartSale());
+    }
+
+    [Fact]
+    public void CancelEndsWhenTheReaderFallsSilent()
+    {
+        using (var silent = new ReaderStandIn())
+        {
+            var reader = new ReaderBuilder().Build(silent.Folder());
+            Assert.True(reader.StartSale());
+            silent.Silence();
+            Assert.True(Task.Run(() => reader.Cancel()).Wait(TimeSpan.FromSeconds(30)));
+        }
     }
 }

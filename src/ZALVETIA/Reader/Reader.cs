@@ -2,7 +2,8 @@
  * Controls a tag reader over a serial port: it sends framed commands, reads the reader's framed
  * replies and runs sale or return sessions that report each new tag. The DataReceived handler
  * parses every incoming frame. Tag frames are turned into Item events. All other replies go into a
- * shared queue, and each command sender polls that queue under _lock until its reply arrives. A
+ * shared queue, and each command sender polls that queue under _lock until its reply arrives, or
+ * throws a TimeoutException once ReplyTimeout has passed without it. A
  * first OpenPort on each instance opens the port and then sets the channel, antenna and
  * demodulator in turn. StartSale or StartReturn then enters verify mode, and Cancel or Confirm
  * leaves it, with Confirm also writing the accepted tag list to a file under storagePath.
@@ -72,6 +73,11 @@ namespace ZALVETIA.Reader
         /// once setup has finished.
         /// </summary>
         private bool _isFirstSetupComplete;
+        /// <summary>
+        /// Longest wait in milliseconds for the reply to a command, so a silent reader makes the
+        /// command fail instead of waiting for ever.
+        /// </summary>
+        private const int ReplyTimeout = 2000;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal Reader() 
@@ -268,10 +274,13 @@ namespace ZALVETIA.Reader
             bool ended = false;
             // Polls every 50 ms until the queue head is a ChannelSetting reply. Success and
             // FrequencyLimitFault both count as success, the listed faults throw, and any other
-            // status keeps the loop waiting.
+            // status keeps the loop waiting until ReplyTimeout has passed.
+            var deadline = DateTime.UtcNow.AddMilliseconds(ReplyTimeout);
             while (ended == false)
             {
                 Thread.Sleep(50);
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException();
                 lock (_lock)
                 {
                     if (_output.Count < 1) continue;
@@ -330,10 +339,13 @@ namespace ZALVETIA.Reader
             channelCommand[channelCommand.Length - 1] = checksum;
             _serialPort.Write(channelCommand, 0, channelCommand.Length);
 
+            var deadline = DateTime.UtcNow.AddMilliseconds(ReplyTimeout);
             bool ended = false;
             while (ended == false)
             {
                 Thread.Sleep(50);
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException();
                 lock (_lock)
                 {
                     if (_output.Count < 1) continue;
@@ -524,10 +536,13 @@ namespace ZALVETIA.Reader
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void WaitDataReceptionType(ReadMode mode)
         {
+            var deadline = DateTime.UtcNow.AddMilliseconds(ReplyTimeout);
             bool ended = false;
             while (ended == false)
             {
                 Thread.Sleep(50);
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException();
                 lock (_lock)
                 {
                     if (_output.Count < 1) continue;
@@ -560,10 +575,13 @@ namespace ZALVETIA.Reader
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void WaitVerifyProtocolResponse(ReadMode mode)
         {
+            var deadline = DateTime.UtcNow.AddMilliseconds(ReplyTimeout);
             bool ended = false;
             while (ended == false)
             {
                 Thread.Sleep(50);
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException();
                 lock (_lock)
                 {
                     if (_output.Count < 1) continue;
@@ -624,7 +642,8 @@ namespace ZALVETIA.Reader
                 exitVerifyCommand[exitVerifyCommand.Length - 1] = checksum;
                 _serialPort.Write(exitVerifyCommand, 0, exitVerifyCommand.Length);
 
-                // Blocks until the next queued reply and then stores Idle as the mode.
+                // Blocks until the next queued reply, at most ReplyTimeout, and then stores Idle as
+                // the mode.
                 WaitDataReceptionType(ReadMode.Idle);
             }
         }
@@ -914,10 +933,13 @@ namespace ZALVETIA.Reader
 
             _serialPort.Write(command, 0, command.Length);
 
+            var deadline = DateTime.UtcNow.AddMilliseconds(ReplyTimeout);
             var ended = false;
             while (ended == false)
             {
                 Thread.Sleep(50);
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException();
                 lock (_lock)
                 {
                     if (_output.Count < 1) continue;
