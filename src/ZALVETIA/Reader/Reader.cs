@@ -53,8 +53,9 @@ namespace ZALVETIA.Reader
         private SessionState _status;
         private SerialPort _serialPort;
         /// <summary>
-        /// Guards the pollers' access to _output. Each wait loop takes it for one check of the
-        /// queue head at a time.
+        /// Guards _output and _receptionTimes, which the receive thread fills while the caller's
+        /// thread reads and clears them. Each wait loop takes it for one check of the queue head at
+        /// a time.
         /// </summary>
         private readonly object _lock;
         private SettingsFile _settingsFile;
@@ -94,7 +95,16 @@ namespace ZALVETIA.Reader
             _isFirstSetupComplete = true;
             _status = SessionState.NotDefined;
             bool connected;
-            connected = OpenPort();
+            try
+            {
+                connected = OpenPort();
+            }
+            catch
+            {
+                // A failed setup closes the port, since no instance is left to dispose it.
+                Dispose();
+                throw;
+            }
             // A failed open is raised as an exception, so a Reader is never constructed without a
             // working port.
             if (!connected)
@@ -118,7 +128,16 @@ namespace ZALVETIA.Reader
             _isFirstSetupComplete = true;
             _status = SessionState.NotDefined;
             bool connected;
-            connected = OpenPort();
+            try
+            {
+                connected = OpenPort();
+            }
+            catch
+            {
+                // A failed setup closes the port, since no instance is left to dispose it.
+                Dispose();
+                throw;
+            }
             if (!connected)
             {
                 throw new Exception(ProcessMemoryHelper.ReadDecryptedText(696));
@@ -142,6 +161,8 @@ namespace ZALVETIA.Reader
             // DataReceived fires once at least four bytes are buffered, and the handler then
             // consumes whole frames.
             _serialPort.ReceivedBytesThreshold = 4;
+            // A port kept from an earlier call has the handler already, so it is removed first.
+            _serialPort.DataReceived -= new SerialDataReceivedEventHandler(HandleSerialPortReceivingData);
             _serialPort.DataReceived += new SerialDataReceivedEventHandler(HandleSerialPortReceivingData);
 
             //this section execute only once in api lifetime
@@ -488,22 +509,26 @@ namespace ZALVETIA.Reader
                 // the same length that Confirm accepts.
                 var item = what.Substring(22, 24);
                 // A tag is reported only once per session. Its key stays in _receptionTimes until
-                // the next EnterVerifyProtocol, Cancel or Confirm.
-                if (!_receptionTimes.ContainsKey(item))
+                // the next EnterVerifyProtocol, Cancel or Confirm, which clear it on the caller's
+                // thread, so it is used under _lock.
+                lock (_lock)
                 {
-                    var readTime = DateTime.Now;
-                    var readItem = new Item(item, new TagIdentity(item).ProductCode(), DateTime.UtcNow);
-                    // Only tags that yield a product code are stored and reported. A tag without
-                    // one is not stored, so each later read of it is checked again.
-                    if (readItem.SKU != null)
+                    if (!_receptionTimes.ContainsKey(item))
                     {
-                        _receptionTimes.Add(item, readTime);
-                        if (TagRead != null)
+                        var readTime = DateTime.Now;
+                        var readItem = new Item(item, new TagIdentity(item).ProductCode(), DateTime.UtcNow);
+                        // Only tags that yield a product code are stored and reported. A tag without
+                        // one is not stored, so each later read of it is checked again.
+                        if (readItem.SKU != null)
                         {
-                            // The event is raised on the thread pool so that handlers do not hold
-                            // up serial reading. Handlers can therefore run at the same time as
-                            // each other and in any order.
-                            ThreadPool.QueueUserWorkItem((parms) => TagRead(this, readItem));
+                            _receptionTimes.Add(item, readTime);
+                            if (TagRead != null)
+                            {
+                                // The event is raised on the thread pool so that handlers do not hold
+                                // up serial reading. Handlers can therefore run at the same time as
+                                // each other and in any order.
+                                ThreadPool.QueueUserWorkItem((parms) => TagRead(this, readItem));
+                            }
                         }
                     }
                 }
@@ -512,7 +537,10 @@ namespace ZALVETIA.Reader
             {
                 // Every non-tag reply is queued for whichever wait loop is polling. Tag frames
                 // never enter the queue.
-                _output.Enqueue(new TypedPayload { Kind = address, Data = buffer });
+                lock (_lock)
+                {
+                    _output.Enqueue(new TypedPayload { Kind = address, Data = buffer });
+                }
             }
         }
 
@@ -656,8 +684,11 @@ namespace ZALVETIA.Reader
             if (_verifyCommunicationRunning == false)
             {
                 _verifyCommunicationRunning = true;
-                _receptionTimes.Clear();
-                _output.Clear();
+                lock (_lock)
+                {
+                    _receptionTimes.Clear();
+                    _output.Clear();
+                }
                 // The start command is sent only from Idle. In any other mode the flag is still
                 // set to true, but nothing is written to the reader.
                 if (_mode == ReadMode.Idle)
@@ -798,8 +829,11 @@ namespace ZALVETIA.Reader
                 if (TryFirmwareVersion())
                 {
                     ExitVerifyProtocol();
-                    _receptionTimes.Clear();
-                    _output.Clear();
+                    lock (_lock)
+                    {
+                        _receptionTimes.Clear();
+                        _output.Clear();
+                    }
                 }
                 else
                 {
@@ -854,8 +888,11 @@ namespace ZALVETIA.Reader
                         SaveFile(validEPCsList);
                     }
 
-                    _receptionTimes.Clear();
-                    _output.Clear();
+                    lock (_lock)
+                    {
+                        _receptionTimes.Clear();
+                        _output.Clear();
+                    }
                 }
                 else
                 {
