@@ -131,14 +131,15 @@ public class ReaderTests : IClassFixture<ReaderStandIn>
     }
 
     [Fact]
-    public void CancelEndsWhenTheReaderFallsSilent()
+    public async Task CancelEndsWhenTheReaderFallsSilent()
     {
         using (var silent = new ReaderStandIn())
         {
             var reader = new ReaderBuilder().Build(silent.Folder());
             Assert.True(reader.StartSale());
             silent.Silence();
-            Assert.True(Task.Run(() => reader.Cancel()).Wait(TimeSpan.FromSeconds(30)));
+            var cancel = Task.Run(() => reader.Cancel());
+            Assert.Same(cancel, await Task.WhenAny(cancel, Task.Delay(TimeSpan.FromSeconds(30))));
         }
     }
 }
