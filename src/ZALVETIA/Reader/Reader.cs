@@ -20,7 +20,7 @@ using Configuration;
 using Payloads;
 using Identity;
 using NativeMemoryTools;
-using UdW1dyqwAkls8NnRdn;
+using States;
 
 namespace ZALVETIA.Reader
 {

@@ -1,7 +1,7 @@
 /*
  * The status byte of a reply, the reader's verify mode and the session state.
  */
-namespace UdW1dyqwAkls8NnRdn
+namespace States
 {
     internal enum StatusCode : byte
     {
