@@ -80,24 +80,24 @@ namespace Sgtin96
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
             {
-                string str = string.Format("{0}{1}{2}", new object[] {ItemReference()[0], CompanyPrefix(), ItemReference().Substring(1)});
-                int num = 0;
-                foreach (int num3 in tripleWeightPositions)
+                string digits = string.Format("{0}{1}{2}", ItemReference()[0], CompanyPrefix(), ItemReference().Substring(1));
+                int tripleWeightSum = 0;
+                foreach (int position in tripleWeightPositions)
                 {
-                    num += int.Parse(str.Substring(num3, 1));
+                    tripleWeightSum += int.Parse(digits.Substring(position, 1));
                 }
 
-                int num6 = 0;
-                foreach (int num7 in singleWeightPositions)
+                int singleWeightSum = 0;
+                foreach (int position in singleWeightPositions)
                 {
-                    num6 += int.Parse(str.Substring(num7, 1));
+                    singleWeightSum += int.Parse(digits.Substring(position, 1));
                 }
 
                 // The check digit brings the weighted sum up to a multiple of 10. For
                 // 1234567890123 the even digits sum to 29 and the odd to 22, so 3*29+22 = 109, the
                 // digit is 1 and the result is 12345678901231.
-                int num8 = (10 - ((3 * num) + num6) % 10) % 10;
-                return string.Format("{0}{1}", str, num8);
+                int checkDigit = (10 - ((3 * tripleWeightSum) + singleWeightSum) % 10) % 10;
+                return string.Format("{0}{1}", digits, checkDigit);
             }
         }
 
@@ -111,25 +111,25 @@ namespace Sgtin96
         internal override string GetPayloadText()
         {
             string str = "nfcpro://urn:hid:GPooioU9l0embR6PSdaVJO9Q7RPxE51IlONf7QcBJ;NaJ-vr0Iou$";
-            long num = long.Parse(ItemReference());
-            long num2 = long.Parse(CompanyPrefix());
-            int num3 = this.GetPartition();
+            long itemReference = long.Parse(ItemReference());
+            long companyPrefix = long.Parse(CompanyPrefix());
+            int partition = this.GetPartition();
             // Serial bits 0 to 35 stay as they are, and bits 36 and 37 are shifted onto the low
             // end of the item reference, which the partition's item reference width puts after the
             // company prefix. Of those 46 bits the low 20 and the next 24 are split off, and the top
-            // two become the last two bits of num4.
-            long num7 = this.SerialNumber() & 0xfffffffffL;
-            long num8 = (this.SerialNumber() >> 0x24) & 3L;
-            long num9 = (num << 2) | num8;
-            int num5 = new int[] {4, 7, 10, 14, 0x11, 20, 0x18}[num3];
-            long num12 = (num2 << (num5 + 2)) | num9;
-            long num10 = num12 & 0xfffffL;
-            long num13 = (num12 >> 0x14) & 0xffffffL;
-            long num14 = (num12 >> 0x2c) & 3L;
+            // two become the last two bits of packedFields.
+            long serialLow = this.SerialNumber() & 0xfffffffffL;
+            long serialHigh = (this.SerialNumber() >> 36) & 3L;
+            long itemWithSerialHigh = (itemReference << 2) | serialHigh;
+            int itemReferenceBits = new int[] {4, 7, 10, 14, 17, 20, 24}[partition];
+            long combined = (companyPrefix << (itemReferenceBits + 2)) | itemWithSerialHigh;
+            long low20 = combined & 0xfffffL;
+            long middle24 = (combined >> 20) & 0xffffffL;
+            long top2 = (combined >> 44) & 3L;
             // Filter, partition and carried bits packed together: filter 1, partition 5 and
             // carried bits 0 give ((1<<3)|5)<<2 = 52.
-            int num4 = (((this.Filter() << 3) | num3) << 2) | Convert.ToInt32(num14 & 3L);
-            return string.Format("nfcpro://urn:hid:GPooioU9l0embR6PSdaVJO9Q7RPxE51IlONf7QcBJ;NaJ-vr0Iou$gs1cpidtype;RqhvuziAsGSKuOpRrLboP0IoBlqNI.K4-GK7F1zFgmT8Ds_qHg3bPfFbjr0RLIAa67FRe.xetLoHot-e6grAlOIgDM150DAACY1RNbufv-EGEX9mNWwt0Bw.$gs1cpuid;{0}.$01;{1}{2};{3}{4}", new object[] {str, num4, num13, num10, num7});
+            int packedFields = (((this.Filter() << 3) | partition) << 2) | (int) top2;
+            return string.Format("nfcpro://urn:hid:GPooioU9l0embR6PSdaVJO9Q7RPxE51IlONf7QcBJ;NaJ-vr0Iou$gs1cpidtype;RqhvuziAsGSKuOpRrLboP0IoBlqNI.K4-GK7F1zFgmT8Ds_qHg3bPfFbjr0RLIAa67FRe.xetLoHot-e6grAlOIgDM150DAACY1RNbufv-EGEX9mNWwt0Bw.$gs1cpuid;{0}.$01;{1}{2};{3}{4}", str, packedFields, middle24, low20, serialLow);
         }
 
         internal override string GetDisplayName()
