@@ -73,7 +73,7 @@ namespace ZALVETIA.Reader
         /// Starts true and means the one-time reader setup is still pending. OpenPort clears it
         /// once setup has finished.
         /// </summary>
-        private bool _isFirstSetupComplete;
+        private bool _isFirstSetupPending;
         /// <summary>
         /// Longest wait in milliseconds for the reply to a command, so a silent reader makes the
         /// command fail instead of waiting for ever.
@@ -92,7 +92,7 @@ namespace ZALVETIA.Reader
             _output = new Queue<TypedPayload>();
             _lock = new object();
             _verifyCommunicationRunning = false;
-            _isFirstSetupComplete = true;
+            _isFirstSetupPending = true;
             _status = SessionState.NotDefined;
             bool connected;
             try
@@ -125,7 +125,7 @@ namespace ZALVETIA.Reader
             _output = new Queue<TypedPayload>();
             _lock = new object();
             _verifyCommunicationRunning = false;
-            _isFirstSetupComplete = true;
+            _isFirstSetupPending = true;
             _status = SessionState.NotDefined;
             bool connected;
             try
@@ -145,7 +145,7 @@ namespace ZALVETIA.Reader
         }
 
         /// <summary>
-        /// Tries to open the port, configure and starting the demodaor
+        /// Tries to open the port, configure it and start the demodulator
         /// </summary>
         /// <returns>true if port is verified</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -162,11 +162,11 @@ namespace ZALVETIA.Reader
             // consumes whole frames.
             _serialPort.ReceivedBytesThreshold = 4;
             // A port kept from an earlier call has the handler already, so it is removed first.
-            _serialPort.DataReceived -= new SerialDataReceivedEventHandler(HandleSerialPortReceivingData);
-            _serialPort.DataReceived += new SerialDataReceivedEventHandler(HandleSerialPortReceivingData);
+            _serialPort.DataReceived -= HandleSerialPortReceivingData;
+            _serialPort.DataReceived += HandleSerialPortReceivingData;
 
             //this section execute only once in api lifetime
-            if (_isFirstSetupComplete)
+            if (_isFirstSetupPending)
             {
                 // The steps run in a fixed order: stop any verify cycle, then set channel and
                 // antenna, then program the demodulator. Each one blocks until its own reply is
@@ -176,7 +176,7 @@ namespace ZALVETIA.Reader
                 ResetDemodulator();
                 // The flag is cleared only after all three steps succeed. If any of them throws,
                 // it stays true and the next OpenPort repeats the setup.
-                _isFirstSetupComplete = false;
+                _isFirstSetupPending = false;
             }
 
             return true;
@@ -341,7 +341,7 @@ namespace ZALVETIA.Reader
             // The -1 is never returned, because the loop exits only by setting ended or by
             // throwing.
             int firmwareVersion = -1;
-            byte[] channelCommand =
+            byte[] firmwareCommand =
             {
                 0x41, 0x41, 0x45,                   //header
                 0x01,                               //reader address                  
@@ -352,13 +352,13 @@ namespace ZALVETIA.Reader
                 0x00                                //checksum
             };
 
-            byte checksum = channelCommand[0];
-            for (var x = 1; x < channelCommand.Length - 1; x++)
+            byte checksum = firmwareCommand[0];
+            for (var x = 1; x < firmwareCommand.Length - 1; x++)
             {
-                checksum ^= channelCommand[x];
+                checksum ^= firmwareCommand[x];
             }
-            channelCommand[channelCommand.Length - 1] = checksum;
-            _serialPort.Write(channelCommand, 0, channelCommand.Length);
+            firmwareCommand[firmwareCommand.Length - 1] = checksum;
+            _serialPort.Write(firmwareCommand, 0, firmwareCommand.Length);
 
             var deadline = DateTime.UtcNow.AddMilliseconds(ReplyTimeout);
             bool ended = false;
@@ -442,9 +442,9 @@ namespace ZALVETIA.Reader
 
             // The two code bytes form a big-endian value. For example, 0x02 followed by 0x01 gives
             // 0x0201.
-            var address = (Codes.ResponseCode)((recAddress[1] << 8) + recAddress[2]);
+            var responseCode = (Codes.ResponseCode)((recAddress[1] << 8) + recAddress[2]);
 
-            var recCommand = new byte[2];
+            var recLength = new byte[2];
 
             // The next byte must be the 0x02 length marker.
             byteOut = _serialPort.ReadByte();
@@ -452,13 +452,13 @@ namespace ZALVETIA.Reader
             {
                 throw new Exception();
             }
-            recCommand[0] = (byte)byteOut;
+            recLength[0] = (byte)byteOut;
 
             // The buffer holds length+1 bytes so that index 0 takes the 0x03 marker and the
             // payload sits at indexes 1..length. This is why the wait loops read the status at
             // Data[1]. When the length is 0, the buffer stays a single zero byte.
             var length = _serialPort.ReadByte();
-            recCommand[1] = (byte)length;
+            recLength[1] = (byte)length;
 
             var buffer = new byte[length + 1];
 
@@ -496,18 +496,18 @@ namespace ZALVETIA.Reader
 
             Array.ForEach(header, (k) => data.AppendFormat(ProcessMemoryHelper.ReadDecryptedText(2792), k));
             Array.ForEach(recAddress, (k) => data.AppendFormat(ProcessMemoryHelper.ReadDecryptedText(2808), k));
-            Array.ForEach(recCommand, (k) => data.AppendFormat(ProcessMemoryHelper.ReadDecryptedText(2824), k));
+            Array.ForEach(recLength, (k) => data.AppendFormat(ProcessMemoryHelper.ReadDecryptedText(2824), k));
             Array.ForEach(buffer, (k) => data.AppendFormat(ProcessMemoryHelper.ReadDecryptedText(2840), k));
             Array.ForEach(crcRead, (k) => data.AppendFormat(ProcessMemoryHelper.ReadDecryptedText(2856), k));
             
            
-            string what = data.ToString();
+            string frameText = data.ToString();
 
-            if (address == Codes.ResponseCode.TagIdentification)
+            if (responseCode == Codes.ResponseCode.TagIdentification)
             {
                 // The 24 characters starting at offset 22 of that text form the tag key. This is
                 // the same length that Confirm accepts.
-                var item = what.Substring(22, 24);
+                var item = frameText.Substring(22, 24);
                 // A tag is reported only once per session. Its key stays in _receptionTimes until
                 // the next EnterVerifyProtocol, Cancel or Confirm, which clear it on the caller's
                 // thread, so it is used under _lock.
@@ -539,7 +539,7 @@ namespace ZALVETIA.Reader
                 // never enter the queue.
                 lock (_lock)
                 {
-                    _output.Enqueue(new TypedPayload { Kind = address, Data = buffer });
+                    _output.Enqueue(new TypedPayload { Kind = responseCode, Data = buffer });
                 }
             }
         }
@@ -741,7 +741,7 @@ namespace ZALVETIA.Reader
             {
                 // Used as a liveness probe. Any failure becomes false, including the exception
                 // thrown when the port is null after Dispose.
-                var version = GetFirmwareVersion();
+                GetFirmwareVersion();
                 return true;
             }
             catch (Exception)
