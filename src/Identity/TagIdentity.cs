@@ -22,13 +22,12 @@ namespace Identity
         internal bool IsValid()
         {
             // 24 hex characters are the 12 bytes a 96-bit tag needs.
-            if (string.IsNullOrEmpty(this.Epc()) || (this.Epc().Length != 0x18))
+            if (string.IsNullOrEmpty(this.Epc()) || (this.Epc().Length != 24))
             {
                 return false;
             }
 
-            string str = this.ProductCode();
-            return str != null;
+            return this.ProductCode() != null;
         }
 
         internal string ProductCode()

@@ -10,7 +10,7 @@ namespace Processors
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string GetProcessName()
         {
-                return base.GetType().Name;
+            return GetType().Name;
         }
     }
 }
