@@ -14,11 +14,11 @@ namespace Configuration
         {
             lines = File.ReadAllLines(path);
         }
-        internal string GetName()
+        internal string GetPortName()
         {
             return lines[0].Trim();
         }
-        internal int GetVersion()
+        internal int GetAntennaSetting()
         {
             return int.Parse(lines[1].Trim());
         }

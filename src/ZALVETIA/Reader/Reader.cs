@@ -153,7 +153,7 @@ namespace ZALVETIA.Reader
         {
             // The port name is read from the settings file. A false result here means either the
             // port could not be opened or an already open port gave no valid firmware reply.
-            var isFound = OpenSerialPort(_settingsFile.GetName());
+            var isFound = OpenSerialPort(_settingsFile.GetPortName());
 
             if (!isFound)
                 return false;
@@ -280,7 +280,7 @@ namespace ZALVETIA.Reader
             };
 
             // The settings value fills the second data byte. The cast keeps only its low 8 bits.
-            channelCommand[10] = (byte)_settingsFile.GetVersion();
+            channelCommand[10] = (byte)_settingsFile.GetAntennaSetting();
 
             // The checksum is the XOR of every byte except the last one. For the firmware query it
             // works out as 0x41^0x41^0x45^0x01^0x02^0x01^0x02^0x00^0x04 = 0x41.
