@@ -70,7 +70,7 @@ namespace Decoders
                 else
                 {
                     companyPrefix <<= prefixBitsLeft;
-                    companyPrefix |= bytes[index] >> (8 - prefixBitsLeft);
+                    companyPrefix |= (byte) (bytes[index] >> (8 - prefixBitsLeft));
                     break;
                 }
             }
@@ -94,7 +94,7 @@ namespace Decoders
                 else
                 {
                     itemReference <<= itemBitsLeft;
-                    itemReference |= bytes[index] >> (8 - itemBitsLeft);
+                    itemReference |= (byte) (bytes[index] >> (8 - itemBitsLeft));
                     break;
                 }
             }
